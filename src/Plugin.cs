@@ -550,6 +550,65 @@ namespace CustomContentRoguelike
             return texture;
         }
 
+        /// <summary>
+        /// The window body that GUI.Window calls: title, tabs, search field, source toggles,
+        /// counts, then one toggle per entry of the current tab, ticked while it is enabled. A
+        /// change of tab, search text or source toggles marks the list dirty; ticking an entry
+        /// updates its row and the disabled set.
+        /// </summary>
+        private static void DrawFilterWindow(int windowId)
+        {
+            GUILayout.Label("Roguelike Content Filter", filterTitleStyle);
+
+            GUILayout.BeginHorizontal();
+            string[] tabNames = new string[] { "Factions", "Campaigns" };
+            for (int tab = 0; tab < tabNames.Length; tab++)
+            {
+                if (GUILayout.Button(tabNames[tab], filterTabStyles[filterTab == tab ? 1 : 0]) && filterTab != tab)
+                {
+                    filterTab = tab;
+                    entriesDirty = true;
+                }
+            }
+            GUILayout.EndHorizontal();
+
+            GUILayout.BeginVertical(filterPanelStyle);
+            GUILayout.Label("Search", filterSmallLabelStyle);
+            string search = GUILayout.TextField(searchText, filterTextFieldStyle);
+            GUILayout.BeginHorizontal();
+            bool vanilla = GUILayout.Toggle(showVanilla, "Vanilla", filterCheckboxStyle);
+            bool mod = GUILayout.Toggle(showMod, "Mod", filterCheckboxStyle);
+            bool custom = GUILayout.Toggle(showCustom, "Custom", filterCheckboxStyle);
+            GUILayout.EndHorizontal();
+            if (search != searchText || vanilla != showVanilla || mod != showMod || custom != showCustom)
+            {
+                searchText = search;
+                showVanilla = vanilla;
+                showMod = mod;
+                showCustom = custom;
+                entriesDirty = true;
+            }
+
+            GUILayout.BeginHorizontal();
+            GUILayout.Label(GetDisabledCountLabel(), filterLabelStyle);
+            GUILayout.Label($"Enabled: {GetEnabledContentCount(filterTab)}", filterLabelStyle);
+            GUILayout.EndHorizontal();
+            GUILayout.EndVertical();
+
+            EnsureEntries();
+            contentScroll = GUILayout.BeginScrollView(contentScroll, false, true, filterHorizontalScrollbarStyle, filterVerticalScrollbarStyle, filterScrollViewStyle);
+            foreach (FilterEntry entry in cachedEntries)
+            {
+                bool enabled = GUILayout.Toggle(!entry.Disabled, GetSourceTag(entry.Source) + entry.Name, filterCheckboxStyle);
+                if (enabled == entry.Disabled)
+                {
+                    entry.Disabled = !enabled;
+                    SetEntryDisabled(entry.Id, entry.Disabled);
+                }
+            }
+            GUILayout.EndScrollView();
+        }
+
         private static string GetDisabledCountLabel()
         {
             // Counts the whole disabled set for the current tab, including ids whose content is no
