@@ -262,7 +262,6 @@ namespace UnityEngine
                 List<Component> components = new List<Component>();
                 foreach (GameObject gameObject in GameObject.live.ToArray()) components.AddRange(gameObject.components);
                 foreach (Component component in components) Send(component, "Update");
-                Input.pressed = KeyCode.None;
                 for (int pass = 0; pass < 2; pass++)
                 {
                     screen.Clear();
