@@ -1187,7 +1187,8 @@ namespace CustomContentRoguelike
         {
             return faction != null &&
                    faction.Entity != null &&
-                   faction.Entity.GUID.m_modID != 0;
+                   faction.Entity.GUID.m_modID != 0 &&
+                   faction.Entity.GUID.m_modID != -1;
         }
 
         private static bool IsFactionDisabled(Faction faction)

@@ -1111,7 +1111,7 @@ namespace CustomContentRoguelike
 
         /// <summary>
         /// A faction counts as playable when it is displayed and either its entity name starts with
-        /// "FACTION_" or its GUID has a non-zero mod id.
+        /// "FACTION_" or its GUID has a mod id other than 0 and -1.
         /// </summary>
         private static bool IsPlayableFactionCompat(Faction faction)
         {
@@ -1122,9 +1122,9 @@ namespace CustomContentRoguelike
 
         private static bool IsModFactionCompat(Faction faction)
         {
-            // Any non-zero mod id counts, so the -1 and -2 ids that GetFactionContentSource
-            // separates are both treated as mod factions here.
-            return faction != null && faction.Entity != null && faction.Entity.GUID.m_modID != 0;
+            // Any mod id other than 0 and -1 counts; -1 is vanilla, as in GetFactionContentSource.
+            return faction != null && faction.Entity != null &&
+                   faction.Entity.GUID.m_modID != 0 && faction.Entity.GUID.m_modID != -1;
         }
 
         /// <summary>

@@ -45,6 +45,7 @@ public class JobTests
         Faction tribal = content.Faction(0, 1, "FACTION_TRIBAL", 1);
         content.Faction(0, 2, "FACTION_SECRET", 2, display: false);
         content.Faction(0, 3, "Legacy", 3);
+        content.Faction(-1, 4, "Relic", 4);
         Faction pirates = content.Faction(5, 1, "Pirates", 20, ContentOrigin.Mod);
         Faction knights = content.Faction(7, 1, "Knights", 30, ContentOrigin.User);
         Host.Start();
