@@ -77,7 +77,7 @@ namespace CustomContentRoguelike
             var harmony = new Harmony(PluginGuid);
 
             PatchPlayableFactions(harmony);
-            Patch(
+            PatchTranspiler(
                 harmony,
                 "RoguelikeMode.Roguelike.CardPools",
                 "GetUnitFromRosters",
@@ -1410,7 +1410,7 @@ namespace CustomContentRoguelike
             harmony.Patch(target, prefix: new HarmonyMethod(prefix));
         }
 
-        private static void Patch(
+        private static void PatchTranspiler(
             Harmony harmony,
             string typeName,
             string methodName,

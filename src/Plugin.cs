@@ -203,7 +203,7 @@ namespace CustomContentRoguelike
             TryPatch("PlayableFactions", () => PatchPlayableFactions(harmony));
             // Unlike the others, this one is a transpiler: it rewrites one call inside the method
             // body instead of replacing the whole method.
-            TryPatch("GetUnitFromRosters", () => Patch(harmony,
+            TryPatch("GetUnitFromRosters", () => PatchTranspiler(harmony,
                 "RoguelikeMode.Roguelike.CardPools",
                 "GetUnitFromRosters",
                 nameof(PatchGetUnitFromRosters)));
@@ -1401,7 +1401,7 @@ namespace CustomContentRoguelike
         /// Same lookup as PatchPrefix but installs the named method as a transpiler, which rewrites
         /// the target's IL once when the patch is applied.
         /// </summary>
-        private static void Patch(Harmony harmony, string typeName, string methodName, string transpilerName)
+        private static void PatchTranspiler(Harmony harmony, string typeName, string methodName, string transpilerName)
         {
             var type = AccessTools.TypeByName(typeName);
             if (type == null) throw new Exception("Could not find type: " + typeName);
