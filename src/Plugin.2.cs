@@ -1137,18 +1137,18 @@ namespace CustomContentRoguelike
             if (factionLookupType == null)
                 throw new Exception("Could not find FactionLookup");
 
-            var m1 =
+            var original =
                 AccessTools.Method(factionLookupType, "PlayableFactions");
 
-            if (m1 == null)
+            if (original == null)
                 throw new Exception("Could not find PlayableFactions");
 
-            var pre =
+            var prefix =
                 AccessTools.Method(
                     typeof(Plugin),
                     nameof(PlayableFactionsPrefix));
 
-            harmony.Patch(m1, prefix: new HarmonyMethod(pre));
+            harmony.Patch(original, prefix: new HarmonyMethod(prefix));
         }
 
         private static bool PlayableFactionsPrefix(
@@ -1762,15 +1762,15 @@ namespace CustomContentRoguelike
             {
                 foreach (var levelId in campaign.LevelIds)
                 {
-                    List<DatabaseID> campaigns2;
-                    if (!membership.TryGetValue(levelId, out campaigns2))
+                    List<DatabaseID> levelCampaigns;
+                    if (!membership.TryGetValue(levelId, out levelCampaigns))
                     {
-                        campaigns2 = new List<DatabaseID>();
-                        membership.Add(levelId, campaigns2);
+                        levelCampaigns = new List<DatabaseID>();
+                        membership.Add(levelId, levelCampaigns);
                     }
 
-                    if (!campaigns2.Contains(campaign.Id))
-                        campaigns2.Add(campaign.Id);
+                    if (!levelCampaigns.Contains(campaign.Id))
+                        levelCampaigns.Add(campaign.Id);
                 }
             }
 
@@ -2021,26 +2021,26 @@ namespace CustomContentRoguelike
 
             var result = new float[values.Length];
 
-            int p = 0;
+            int start = 0;
 
-            while (p < order.Length)
+            while (start < order.Length)
             {
-                int q = p;
+                int end = start;
 
                 while (
-                    q + 1 < order.Length &&
-                    values[order[q + 1]] == values[order[p]])
+                    end + 1 < order.Length &&
+                    values[order[end + 1]] == values[order[start]])
                 {
-                    q++;
+                    end++;
                 }
 
                 float average =
-                    ((p + q) / 2F) + 1F;
+                    ((start + end) / 2F) + 1F;
 
-                for (int i = p; i <= q; i++)
+                for (int i = start; i <= end; i++)
                     result[order[i]] = average;
 
-                p = q + 1;
+                start = end + 1;
             }
 
             return result;
